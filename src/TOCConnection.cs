@@ -126,6 +126,7 @@ namespace Velverex.Net.CTL
 					string data = readFlap();
 
 					if (data != null) this.parseTocData(data);
+					else this.isConnected = false;
 				} 
 				catch (Exception e) 
 				{
@@ -133,6 +134,7 @@ namespace Velverex.Net.CTL
 				}
 			}
 			closeConnection();
+			this.fireDisconnected();
 		}
 		#endregion
 
@@ -154,8 +156,7 @@ namespace Velverex.Net.CTL
 			//branch on what kind of data was received
 			if (args[0].Equals("CONFIG2")) 
 			{
-				string config = "";
-				for (int i=1; i<args.Length; i++) config += ":" + args[i];
+				string config = data.Substring(data.IndexOf(':') + 1);
 				processConfig(config);
 				this.fireConfigReceived();
 			} 
@@ -425,7 +426,7 @@ namespace Velverex.Net.CTL
 					string roomID   = args[4];
 					for (int i=5; i < args.Length; i++) roomID += ":" + args[i];
 
-					this.fireChatInvite(sender, roomName, message, roomID);
+					this.fireChatInvite(roomID, roomName, sender, message);
 				} 
 				else Console.WriteLine("CHAT_INVITE: Expected >= 5 but found " + args.GetLength(0));
 			} 
@@ -655,6 +656,7 @@ namespace Velverex.Net.CTL
 				{
 					if (this.sendSignonFlap()) 
 					{
+						this.fireConnected();
 						this.connectionThread = new System.Threading.Thread(new ThreadStart(this.run));
 						this.connectionThread.Start();
 					} 
@@ -690,6 +692,7 @@ namespace Velverex.Net.CTL
 
 		public void SignOff() 
 		{
+			if (this.isConnected) this.sendFlap((byte)FrameType.SignOff, "");
 			this.username = null;
 			this.password = null;
 			this.isConnected = false;
@@ -730,7 +733,7 @@ namespace Velverex.Net.CTL
 				this.stream.WriteByte((byte)'*');
 				this.stream.WriteByte((byte)FrameType.SignOn);                
 				this.writeShort((short)this.seqNo++);
-				this.writeShort((short)(username.Length + 8));
+				this.writeShort((short)(normname.Length + 8));
 				this.stream.WriteByte(0);
 				this.stream.WriteByte(0);
 				this.stream.WriteByte(0);
@@ -1158,6 +1161,24 @@ namespace Velverex.Net.CTL
 
 
 		#region private fire methods
+		private void fireConnected() 
+		{
+			foreach (Object o in this.listeners) 
+			{
+				TOCListener listener = (TOCListener)o;
+				listener.Connected();
+			}
+		}
+
+		private void fireDisconnected() 
+		{
+			foreach (Object o in this.listeners) 
+			{
+				TOCListener listener = (TOCListener)o;
+				listener.Disconnected();
+			}
+		}
+
 		private void fireConfigReceived() 
 		{
 			foreach (Object o in this.listeners) 
