@@ -289,11 +289,7 @@ namespace Velverex.Net.CTL.Stubs
 					this.announce(me);
 					foreach (string group in me.Groups)
 					{
-						foreach (string buddy in (ArrayList)me.Buddies[group])
-						{
-							other = (Account)this.accounts[this.normalizeString(buddy)];
-							if (other != null && this.isOnline(other) && this.allows(other, me)) this.send(session, this.status(other));
-						}
+						foreach (string buddy in (ArrayList)me.Buddies[group]) this.sendStatus(session, buddy);
 					}
 					break;
 				case "toc2_send_im":
@@ -458,8 +454,7 @@ namespace Velverex.Net.CTL.Stubs
 					{
 						if (other != session) this.send(other, "INSERTED2:b:" + buddy + ":" + buddy + ":" + group);
 					}
-					Account account = (Account)this.accounts[this.normalizeString(buddy)];
-					if (account != null && this.isOnline(account) && this.allows(account, me)) this.send(session, this.status(account));
+					this.sendStatus(session, buddy);
 				}
 			}
 		}
@@ -569,6 +564,15 @@ namespace Velverex.Net.CTL.Stubs
 		{
 			return "UPDATE_BUDDY2:" + account.Name + ":" + (this.isOnline(account) ? "True" : "False") + ":" + account.Warning + ":" +
 				account.SignonTime + ":" + account.Idle + ":" + (account.Away ? " OU" : " O") + ":0";
+		}
+
+		/// <summary>
+		/// Tells a session the state of a name that is online and allows it.
+		/// </summary>
+		private void sendStatus(Session session, string name)
+		{
+			Account account = (Account)this.accounts[this.normalizeString(name)];
+			if (account != null && this.isOnline(account) && this.allows(account, session.Account)) this.send(session, this.status(account));
 		}
 
 		/// <summary>
