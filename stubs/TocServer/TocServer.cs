@@ -139,7 +139,7 @@ namespace Velverex.Net.CTL.Stubs
 		{
 			lock (this)
 			{
-				this.sendAll((Account)this.accounts[this.normalizeString(name)], text);
+				this.sendAll(this.find(name), text);
 			}
 		}
 
@@ -273,7 +273,7 @@ namespace Velverex.Net.CTL.Stubs
 			switch (words[0])
 			{
 				case "toc2_login":
-					other = (Account)this.accounts[this.normalizeString(words[3])];
+					other = this.find(words[3]);
 					if (other == null || this.unroast(words[4]) != other.Password)
 					{
 						this.send(session, "ERROR:980");
@@ -335,11 +335,12 @@ namespace Velverex.Net.CTL.Stubs
 				case "toc2_remove_permit":
 				case "toc2_remove_deny":
 					ArrayList list = words[0].EndsWith("permit") ? me.Permit : me.Deny;
-					string change = (words[0].StartsWith("toc2_add") ? "INSERTED2:" : "DELETED2:") + (list == me.Permit ? "p:" : "d:");
+					bool adding = words[0].StartsWith("toc2_add");
+					string change = (adding ? "INSERTED2:" : "DELETED2:") + (list == me.Permit ? "p:" : "d:");
 					for (int i = 1; i < words.Length; i++)
 					{
 						this.removeName(list, words[i]);
-						if (change.StartsWith("INSERTED2")) list.Add(words[i]);
+						if (adding) list.Add(words[i]);
 						this.sendAll(me, change + words[i]);
 					}
 					break;
@@ -534,6 +535,11 @@ namespace Velverex.Net.CTL.Stubs
 			account.Buddies[group] = new ArrayList();
 		}
 
+		private Account find(string name)
+		{
+			return (Account)this.accounts[this.normalizeString(name)];
+		}
+
 		private ArrayList sessionsOf(Account account)
 		{
 			ArrayList found = new ArrayList();
@@ -554,7 +560,7 @@ namespace Velverex.Net.CTL.Stubs
 		/// </summary>
 		private Account reach(Session session, string name, bool online)
 		{
-			Account account = (Account)this.accounts[this.normalizeString(name)];
+			Account account = this.find(name);
 			if (account != null && (!online || this.isOnline(account))) return account;
 			this.send(session, "ERROR:901:" + name);
 			return null;
@@ -571,7 +577,7 @@ namespace Velverex.Net.CTL.Stubs
 		/// </summary>
 		private void sendStatus(Session session, string name)
 		{
-			Account account = (Account)this.accounts[this.normalizeString(name)];
+			Account account = this.find(name);
 			if (account != null && this.isOnline(account) && this.allows(account, session.Account)) this.send(session, this.status(account));
 		}
 
