@@ -176,7 +176,7 @@ namespace Velverex.Net.CTL
 						tb = new TOCBuddy(buddy, null);
 						isB = false;
 					}
-					this.fireMessageReceived(buddy, message.Trim(), isB, (bool.Parse(auto)));
+					this.fireMessageReceived(buddy, message.Trim(), isB, (auto.StartsWith("T")));
 				} 
 				else Console.WriteLine("IM_IN2: Expected >= 4 but found " + args.GetLength(0));
 			} 
@@ -202,7 +202,7 @@ namespace Velverex.Net.CTL
 						tb = new TOCBuddy(buddy, null);
 						isB = false;
 					}
-					this.fireMessageReceived(buddy, message.Trim(), isB, (bool.Parse(auto)), language);
+					this.fireMessageReceived(buddy, message.Trim(), isB, (auto.StartsWith("T")), language);
 				} 
 				else Console.WriteLine("IM_IN_ENC2: Expected >= 10 but found " + args.Length);
 			} 
@@ -276,7 +276,7 @@ namespace Velverex.Net.CTL
 					// level (percent)>:<signon time>:<idle time>:<user Class
 					// field>:<ICQ away status>
 					string buddyName          = args[1];               // buddy nickname
-					bool   online             = bool.Parse(args[2]);   // online T/F
+					bool   online             = args[2].StartsWith("T"); // online T/F
 					int    warningLevel       = int.Parse(args[3]);    // warning level (percent)
 					long   signonTime         = long.Parse(args[4]);   // signon time
 					int    idleTime           = int.Parse(args[5]);    // idle time in minutes
@@ -284,6 +284,7 @@ namespace Velverex.Net.CTL
 					string ICQawayStatus      = args[7];               //ICQ away status
 
 					TOCBuddy tb = this.GetBuddy(buddyName);
+					if (tb == null) tb = new TOCBuddy(buddyName, null);
 					if (online) 
 					{
 						tb.SetIdle(idleTime);
@@ -381,7 +382,7 @@ namespace Velverex.Net.CTL
 				{
 					string roomID = args[1];
 					string who = args[2];
-					bool whisper = bool.Parse(args[3]);
+					bool whisper = args[3].StartsWith("T");
 					string message = args[4];
 					for (int i=5; i < args.Length; i++) message += (":" + args[i]);
 
@@ -395,7 +396,7 @@ namespace Velverex.Net.CTL
 				{
 					string roomID   = args[1];
 					string who      = args[2];
-					bool whisper    = bool.Parse(args[3]);
+					bool whisper    = args[3].StartsWith("T");
 					string unknown  = args[4];
 					string language = args[5];
 					string message  = args[6];
@@ -410,7 +411,7 @@ namespace Velverex.Net.CTL
 				if (args.Length >= 3) 
 				{
 					string roomID = args[1];
-					bool   inside = bool.Parse(args[2]);
+					bool   inside = args[2].StartsWith("T");
 					for (int i=3; i<args.Length; i++) 
 						this.fireChatUpdate(roomID, inside, args[i]);
 				} 
@@ -569,9 +570,10 @@ namespace Velverex.Net.CTL
 						this.denyBuddies.Add(buddies[1]);
 						break;
 					case 'p': 
-						tb = new TOCBuddy(buddies[1], currentGroup);
+						tb = this.GetBuddy(buddies[1]);
+						if (tb == null) tb = new TOCBuddy(buddies[1], currentGroup);
 						tb.SetPermissionState(TOCBuddy.PERMISSION_PERMIT);
-						this.buddies.Add(this.normalizeString(buddies[1]), tb);
+						this.buddies[this.normalizeString(buddies[1])] = tb;
 						this.permitBuddies.Add(buddies[1]);
 						break;
 					case 'm': 
@@ -729,7 +731,7 @@ namespace Velverex.Net.CTL
 				this.writeString("FLAPON\r\n\r\n");
 				this.stream.Flush();
 				byte[] dummy = new byte[10];
-				stream.Read(dummy, 0, 10); // Read the dummy(?)
+				stream.ReadExactly(dummy, 0, 10); // Read the dummy(?)
 				this.stream.WriteByte((byte)'*');
 				this.stream.WriteByte((byte)FrameType.SignOn);                
 				this.writeShort((short)this.seqNo++);
@@ -763,6 +765,7 @@ namespace Velverex.Net.CTL
 			{
 				Console.WriteLine(e.Message);
 			}
+			this.closeConnection();
 			return false;
 		}
 
@@ -792,7 +795,7 @@ namespace Velverex.Net.CTL
 
 			int length = this.readShort();
 			byte[] buf = new byte[length];
-			this.stream.Read(buf, 0, length);
+			this.stream.ReadExactly(buf, 0, length);
 			data = Enc.GetString(buf, 0, length);
 			return data;
 		}
@@ -875,11 +878,15 @@ namespace Velverex.Net.CTL
 		#region fire methods
 		public void AddTOCListener(TOCListener listener) 
 		{
+			// a copy, so that events being fired go on over the old list
+			this.listeners = new ArrayList(this.listeners);
 			this.listeners.Add(listener);
 		}
 
 		public void RemoveTOCListener(TOCListener listener) 
 		{
+			// a copy, so that events being fired go on over the old list
+			this.listeners = new ArrayList(this.listeners);
 			this.listeners.Remove(listener);
 		}
 		#endregion

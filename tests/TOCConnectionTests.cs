@@ -1,8 +1,13 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Velverex.Net.CTL;
 using Velverex.Net.CTL.Example;
 using Velverex.Net.CTL.Stubs;
@@ -97,6 +102,28 @@ namespace Velverex.Net.CTL.Tests
 			wrong.LoginPort = this.server.Port;
 			Assert.Throws<IOException>(() => wrong.SignOn("bob", "nope"));
 			Assert.False(wrong.IsAlive());
+
+			// a server that sends its frames a byte at a time
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Task.Run(delegate()
+			{
+				TcpClient client = listener.AcceptTcpClient();
+				client.NoDelay = true;
+				client.GetStream().ReadExactly(new byte[10], 0, 10);
+				byte[] frames = new byte[] { (byte)'*', 1, 0, 0, 0, 4, 0, 0, 0, 1, (byte)'*', 2, 0, 0, 0, 14 };
+				foreach (byte b in frames.Concat(Encoding.ASCII.GetBytes("SIGN_ON:TOC2.0")))
+				{
+					client.GetStream().WriteByte(b);
+					Thread.Sleep(10);
+				}
+			});
+			TOCConnection slow = new TOCConnection();
+			slow.LoginServer = "127.0.0.1";
+			slow.LoginPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+			slow.SignOn("bob", "pw");
+			Assert.True(slow.IsAlive());
+			listener.Stop();
 		}
 
 		[Fact]
@@ -128,6 +155,9 @@ namespace Velverex.Net.CTL.Tests
 			alice.WaitFor("BuddyAdded carol");
 			alice.Connection.PutPermit("dave");
 			alice.WaitFor("PermitAdded dave");
+			// a buddy that is on the permit list too
+			alice.Connection.PutPermit("bob");
+			alice.WaitFor("PermitAdded bob");
 			alice.Connection.PutDeny("erin");
 			alice.WaitFor("DenyAdded erin");
 			alice.Connection.SetPermitMode(TOCConstants.DENY_SOME);
@@ -138,6 +168,7 @@ namespace Velverex.Net.CTL.Tests
 			Assert.Equal("Friends", again.GetBuddy("bob").GetGroup());
 			Assert.Equal("Work", again.GetBuddy("carol").GetGroup());
 			Assert.True(again.IsBuddyOnPermit("dave"));
+			Assert.True(again.IsBuddyOnPermit("bob"));
 			Assert.True(again.IsBuddyOnDeny("erin"));
 			Assert.Equal(TOCConstants.DENY_SOME, again.GetPermitMode());
 		}
@@ -154,6 +185,9 @@ namespace Velverex.Net.CTL.Tests
 			alice.WaitFor("MessageReceived bob hi: (there) True False");
 			alice.Connection.SendMessage("bob", "hello");
 			bob.WaitFor("MessageReceived Alice Smith hello False False");
+			// the server may send the flag as T or F
+			this.server.Send("bob", "IM_IN2:Alice Smith:T:back soon");
+			bob.WaitFor("MessageReceived Alice Smith back soon False True");
 
 			alice.Connection.SendMessage("carol", "anyone?");
 			alice.WaitFor("Error 901 carol");
@@ -179,6 +213,12 @@ namespace Velverex.Net.CTL.Tests
 			bob.Connection.ReturnFromAway();
 			alice.WaitFor("BuddyReturned bob");
 			Assert.Equal(0, buddy.GetIdle());
+
+			// the state of a name that is no buddy, and a flag sent as F
+			bob.Connection.GetBuddyStatus("Alice Smith");
+			bob.WaitFor("BuddySignedOn Alice Smith");
+			this.server.Send("Alice Smith", "UPDATE_BUDDY2:bob:F:0:0:0: O:0");
+			alice.WaitFor("BuddySignedOff bob");
 		}
 
 		[Fact]
@@ -250,6 +290,10 @@ namespace Velverex.Net.CTL.Tests
 			bob.WaitFor("ChatroomMessageReceived " + id + " Alice Smith hello all False");
 			bob.Connection.SendChatWhisper(int.Parse(id), "Alice Smith", "psst");
 			alice.WaitFor("ChatroomMessageReceived " + id + " bob psst True");
+			this.server.Send("Alice Smith", "CHAT_IN:" + id + ":bob:T:aside");
+			alice.WaitFor("ChatroomMessageReceived " + id + " bob aside True");
+			this.server.Send("Alice Smith", "CHAT_UPDATE_BUDDY:" + id + ":F:carol");
+			alice.WaitFor("ChatroomUpdate " + id + " carol False");
 			alice.Connection.SendChatWarning(int.Parse(id), "bob", false);
 			bob.WaitFor("Warned Alice Smith 10");
 
@@ -322,8 +366,12 @@ namespace Velverex.Net.CTL.Tests
 			alice.WaitFor("IsPaused False");
 			this.server.Send("Alice Smith", "IM_IN_ENC2:bob:False:0:0:0:0:0:fr:bonjour");
 			alice.WaitFor("MessageReceived bob bonjour False False fr");
+			this.server.Send("Alice Smith", "IM_IN_ENC2:bob:T:0:0:0:0:0:fr:absent");
+			alice.WaitFor("MessageReceived bob absent False True fr");
 			this.server.Send("Alice Smith", "CHAT_IN_ENC2:7:bob:False:A:fr:salut");
 			alice.WaitFor("ChatroomMessageReceived 7 bob salut False fr A");
+			this.server.Send("Alice Smith", "CHAT_IN_ENC2:7:bob:T:A:fr:psst");
+			alice.WaitFor("ChatroomMessageReceived 7 bob psst True fr A");
 		}
 	}
 }
