@@ -252,7 +252,7 @@ namespace Velverex.Net.CTL
 					string group          = args[4];
 
 					TOCBuddy b = new TOCBuddy(buddy, group);
-					this.buddies.Add(this.normalizeString(buddy), b);
+					this.buddies[this.normalizeString(buddy)] = b;
 					this.fireBuddyAdded(buddy, group);
 				} 
 				else if (args[1].Equals("d")) // insert a deny
@@ -1158,7 +1158,7 @@ namespace Velverex.Net.CTL
 
 			// Store buddy in buddies hash
 			TOCBuddy tb = new TOCBuddy(buddyName, group);
-			this.buddies.Add(this.normalizeString(buddyName), tb);
+			this.buddies[this.normalizeString(buddyName)] = tb;
 		}
 		#endregion
 

@@ -169,6 +169,9 @@ namespace Velverex.Net.CTL.Tests
 			Assert.Equal("Work", again.GetBuddy("carol").GetGroup());
 			Assert.True(again.IsBuddyOnPermit("dave"));
 			Assert.True(again.IsBuddyOnPermit("bob"));
+			// a name on the permit list becomes a buddy
+			again.AddBuddy("dave", "Family");
+			Assert.Equal("Family", again.GetBuddy("dave").GetGroup());
 			Assert.True(again.IsBuddyOnDeny("erin"));
 			Assert.Equal(TOCConstants.DENY_SOME, again.GetPermitMode());
 		}
