@@ -31,7 +31,7 @@ namespace Velverex.Net.CTL
 		private string VERSION = "CTL";
 		private string username = "";
 		private string password = "";
-		private int permitMode = 1;
+		private int permitMode = TOCConstants.PERMIT_ALL;
 		private bool isConnected = false;
 		private ASCIIEncoding Enc = new ASCIIEncoding();
 
@@ -316,23 +316,23 @@ namespace Velverex.Net.CTL
 
 						// check for AIM users
 						if (userClass[0] == 'A' || userClass[1] == 'A')
-							tb.Service = 3;
+							tb.Service = TOCConstants.SERVICE_AOL;
 
 						// check for ICQ users
 						if (userClass[1] == 'C')
-							tb.Service = 2;
+							tb.Service = TOCConstants.SERVICE_CELL;
 
 						// check for unconfirmed users
 						if (userClass[1] == 'U')
-							tb.Service = 0;
+							tb.Service = TOCConstants.SERVICE_UNCONFIRMED;
 
 						// check for oscar users
 						if (userClass[1] == 'O')
-							tb.Service = 1;
+							tb.Service = TOCConstants.SERVICE_NORMAL;
 
 						// check for ICQ 2000 User
 						if (userClass[1] == 'I')
-							tb.Service = 4;
+							tb.Service = TOCConstants.SERVICE_ICQ;
 
 					} 
 					else if (tb.IsOnline()) 
