@@ -150,8 +150,7 @@ namespace Velverex.Net.CTL
 		private void parseTocData(string data) 
 		{
 			Console.WriteLine(data);
-			char[] di = {':'};
-			string[] args = data.Split(di);
+			string[] args = data.Split(':');
 
 			//branch on what kind of data was received
 			if (args[0].Equals("CONFIG2")) 
@@ -173,10 +172,9 @@ namespace Velverex.Net.CTL
 					bool isB = true;
 					if (tb == null) 
 					{
-						tb = new TOCBuddy(buddy, null);
 						isB = false;
 					}
-					this.fireMessageReceived(buddy, message.Trim(), isB, (auto.StartsWith("T")));
+					this.fireMessageReceived(buddy, message.Trim(), isB, auto.StartsWith("T"));
 				} 
 				else Console.WriteLine("IM_IN2: Expected >= 4 but found " + args.GetLength(0));
 			} 
@@ -199,10 +197,9 @@ namespace Velverex.Net.CTL
 					bool isB = true;
 					if (tb == null) 
 					{
-						tb = new TOCBuddy(buddy, null);
 						isB = false;
 					}
-					this.fireMessageReceived(buddy, message.Trim(), isB, (auto.StartsWith("T")), language);
+					this.fireMessageReceived(buddy, message.Trim(), isB, auto.StartsWith("T"), language);
 				} 
 				else Console.WriteLine("IM_IN_ENC2: Expected >= 10 but found " + args.Length);
 			} 
@@ -353,8 +350,7 @@ namespace Velverex.Net.CTL
 					for (int i=3; i<args.Length; i++) errorargs += ":" + args[i];
 				}
 
-				char[] cr = {':'};
-				this.fireTocError(errorcode, errorargs.Split(cr));
+				this.fireTocError(errorcode, errorargs.Split(':'));
 			} 
 			else if (args[0].Equals("EVILED")) 
 			{
@@ -452,8 +448,7 @@ namespace Velverex.Net.CTL
 					int code = int.Parse(args[1]);
 					string args2  = "";
 					for (int i=2; i<args.Length; i++) args2+= ":" + args[i];
-					char[] cs = {':'};
-					this.fireDirStatus(code, args2.Split(cs));
+					this.fireDirStatus(code, args2.Split(':'));
 				} 
 				else Console.WriteLine("DIR_STATUS: Expected >= 3 but found " + args.Length);
 			} 
@@ -464,8 +459,7 @@ namespace Velverex.Net.CTL
 					int code = int.Parse(args[1]);
 					string args2  = "";
 					for (int i=2; i<args.Length; i++) args2+= ":" + args[i];
-					char[] ct = {':'};
-					this.fireNickStatus(code, args2.Split(ct));
+					this.fireNickStatus(code, args2.Split(':'));
 				} 
 				else Console.WriteLine("ADMIN_NICK_STATUS: Expected >= 2 but found " + args.Length);
 			} 
@@ -476,8 +470,7 @@ namespace Velverex.Net.CTL
 					int code = int.Parse(args[1]);
 					string args2  = "";
 					for (int i=2; i<args.Length; i++) args2+= ":" + args[i];
-					char[] cu = {':'};
-					this.firePasswordStatus(code, args2.Split(cu));
+					this.firePasswordStatus(code, args2.Split(':'));
 				} 
 				else Console.WriteLine("ADMIN_PASSWD_STATUS: Expected >= 2 but found " + args.Length);
 			} 
@@ -506,8 +499,7 @@ namespace Velverex.Net.CTL
 					for (int i = 9; i < args.Length; i++)
 						tlv += ":" + args[i];
 
-					char[] ch = {':'};
-					this.fireRvousPropose(user, uuid, cookie, seq, rip, pip, vip, port, tlv.Split(ch));
+					this.fireRvousPropose(user, uuid, cookie, seq, rip, pip, vip, port, tlv.Split(':'));
 				}
 				else Console.WriteLine(": Expected >= 9 but found " + args.Length);
 			}
