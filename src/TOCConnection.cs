@@ -867,7 +867,7 @@ namespace Velverex.Net.CTL
 
 
 
-		#region fire methods
+		#region listeners
 		public void AddTOCListener(TOCListener listener) 
 		{
 			// a copy, so that events being fired go on over the old list
@@ -883,7 +883,7 @@ namespace Velverex.Net.CTL
 		}
 		#endregion
 
-		#region private methods
+		#region more toc2 client functions
 		public void ProposeRvous(string buddyName, string uuid, string cookie, string seq, string rip, string pip, string vip, int port, string tlv)
 		{
 			string stuff = "RVOUS_PROPOSE " + normalizeString(buddyName) +
